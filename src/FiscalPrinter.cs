@@ -16,6 +16,11 @@ namespace BELDALIA
 
     public class FiscalPrinter
     {
+        static FiscalPrinter()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         private readonly Encoding _encoding = Encoding.GetEncoding(866);
         private SerialPort _serialPort;
         /// <summary>
