@@ -9,6 +9,7 @@ namespace BELDALIA
     using System.IO.Ports;
     using System.Linq;
     using System.Text;
+    using System.Xml.Serialization;
     using Domain;
     using Enums;
     using Helpers;
@@ -180,7 +181,7 @@ namespace BELDALIA
             for (; i < logoPackets64.Count; i++)
             {
                 var receivedLogoPacket = ReceiveLogoData();
-                if (receivedLogoPacket != null)
+                if (receivedLogoPacket == null)
                 {
                     break;
                 }
@@ -1690,10 +1691,97 @@ namespace BELDALIA
             return rez;
         }
 
+        /// <summary>
+        /// The packet's records stand back to back, each starting with its operation type code and
+        /// as long as its class reads it.
+        /// </summary>
         public string GetXmlFromRawPacket(byte[] data)
         {
-            string result = "";
-            return result;
+            var packet = new KsefPacket();
+            var offset = 0;
+            while (offset < data.Length)
+            {
+                var record = data.Skip(offset).ToArray();
+                int recordLength;
+                switch (record[0])
+                {
+                    case 0:
+                        packet.BeginCheck = new BeginCheck(record);
+                        recordLength = 114;
+                        break;
+
+                    case 1:
+                        packet.Sales.Add(new SalesOrReturn(record));
+                        recordLength = 122;
+                        break;
+
+                    case 2:
+                        packet.Return = new SalesOrReturn(record);
+                        recordLength = 122;
+                        break;
+
+                    case 3:
+                        packet.Discounts.Add(new DiscountOrIncrease(record));
+                        recordLength = 93;
+                        break;
+
+                    case 4:
+                        packet.Increase = new DiscountOrIncrease(record);
+                        recordLength = 93;
+                        break;
+
+                    case 5:
+                        packet.Payments.Add(new Payment(record));
+                        recordLength = 76;
+                        break;
+
+                    case 6:
+                        packet.AddMoney = new AddExtractMoney(record);
+                        recordLength = 12;
+                        break;
+
+                    case 7:
+                        packet.ExtractMoney = new AddExtractMoney(record);
+                        recordLength = 12;
+                        break;
+
+                    case 8:
+                        packet.Comentaries.Add(new Comentary(record));
+                        recordLength = 116;
+                        break;
+
+                    case 9:
+                        packet.Information = new Comentary(record);
+                        recordLength = 116;
+                        break;
+
+                    case 14:
+                        packet.CancelCheck = new CancelCheck(record);
+                        recordLength = 3;
+                        break;
+
+                    case 15:
+                        packet.EndCheck = new EndCheck(record);
+                        recordLength = 126;
+                        break;
+
+                    case 48:
+                        packet.ReportZ = new ReportZ(record);
+                        recordLength = 474;
+                        break;
+
+                    default:
+                        throw new ArgumentException($"Неизвестный тип операции в пакете КСЕФ: {record[0]}");
+                }
+
+                offset += recordLength;
+            }
+
+            using (var stringWriter = new StringWriter())
+            {
+                new XmlSerializer(typeof(KsefPacket)).Serialize(stringWriter, packet);
+                return stringWriter.ToString();
+            }
         }
 
         public void WriteDataToSerialPort(byte[] data)
@@ -1744,7 +1832,7 @@ namespace BELDALIA
             var packetToSend = new Packet { No = OperationNo, Code = 0x3D, Parameters = new byte[0] };
             SendData(packetToSend);
             var receivedPacket = ReceiveSerialPortData();
-            var result = receivedPacket.Data.Skip(2).ToArray();
+            var result = receivedPacket.Data.Skip(1).ToArray();
             return result;
         }
 
@@ -2040,13 +2128,14 @@ namespace BELDALIA
         // Например 11 октября 2013 года имеет вид [11][10][13]
         private byte[] ConvertDateToBytes(DateTime date)
         {
-            // Day and month are sent in packed BCD. The decimal digits are reparsed as hex, so day
-            // 11 becomes 0x11 (17) and month 10 becomes 0x10.
+            // Day, month and the year within the century are sent in packed BCD. The decimal digits
+            // are reparsed as hex, so day 11 becomes 0x11 (17), month 10 becomes 0x10 and 2013
+            // becomes 0x13.
             var bytes = new[]
                         {
                             byte.Parse(date.Day.ToString(CultureInfo.InvariantCulture), NumberStyles.HexNumber),
                             byte.Parse(date.Month.ToString(CultureInfo.InvariantCulture), NumberStyles.HexNumber),
-                            byte.Parse(date.Year.ToString(CultureInfo.InvariantCulture), NumberStyles.HexNumber),
+                            byte.Parse((date.Year % 100).ToString(CultureInfo.InvariantCulture), NumberStyles.HexNumber),
                         };
             return bytes;
         }

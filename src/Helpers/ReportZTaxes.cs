@@ -41,8 +41,8 @@ namespace BELDALIA.Helpers
             TypeTax typeTax = new TypeTax();
             // Byte 0 is the tax group code. Codes outside 0..5 give an empty flag.
             this.TaxFlag = typeTax.TaxString(buffer[0]);
-            BitConverter.ToInt16(buffer, 1);
-            this.DateSetTax = new DateTime(2000, 1, 1);
+            // The Int16 at 1 is the day the rate was set, counted from 2000-01-01.
+            this.DateSetTax = new DateTime(2000, 1, 1).AddDays(BitConverter.ToInt16(buffer, 1));
             this.PercentTax = BitConverter.ToInt16(buffer, 3);
             this.PerecentAuxiliarTax = BitConverter.ToInt16(buffer, 5);
             // The six totals are four-byte integers in coins, from offset 7 through 30.

@@ -32,7 +32,7 @@ namespace BELDALIA.Helpers
         }
 
         /// <summary>
-        /// Decodes one sale or return record. The buffer must hold at least 120 bytes, or the reads
+        /// Decodes one sale or return record. The buffer must hold at least 122 bytes, or the reads
         /// throw.
         /// </summary>
         public SalesOrReturn(byte[] buff)
@@ -52,8 +52,8 @@ namespace BELDALIA.Helpers
             this.AmountInCoins = BitConverter.ToInt32(buff, 108);
             this.Qunatity = BitConverter.ToInt32(buff, 112);
             this.PriceInCoins = BitConverter.ToInt32(buff, 116);
-            this.RealQuantityOfDecimalSeparator = buff[117];
-            this.UseRealQuantityOfDecimalSeparator = buff[118];
+            this.RealQuantityOfDecimalSeparator = buff[120];
+            this.UseRealQuantityOfDecimalSeparator = buff[121];
         }
     }
 }
