@@ -13,5 +13,11 @@ namespace BELDALIA.Tests
             Assert.Throws<ArgumentException>(() => printer.PrintQrCode("1234567"));
             Assert.Throws<ArgumentException>(() => printer.PrintServiceReportLine(string.Empty));
         }
+
+        [Fact]
+        public void UnknownKsefRecordIsRefused()
+        {
+            Assert.Throws<ArgumentException>(() => new FiscalPrinter().GetXmlFromRawPacket(new byte[] { 0x63, 0, 0 }));
+        }
     }
 }
