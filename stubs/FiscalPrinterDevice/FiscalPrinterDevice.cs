@@ -10,6 +10,7 @@ namespace BELDALIA.Stubs
     using System.IO;
     using System.IO.Ports;
     using System.Linq;
+    using System.Runtime.InteropServices;
     using System.Text;
     using System.Threading;
 
@@ -129,12 +130,17 @@ namespace BELDALIA.Stubs
             {
                 Console.WriteLine($"Printer stand-in listening; connect to {args[0]}. Ctrl+C stops it.");
                 var stop = new ManualResetEvent(false);
-                Console.CancelKeyPress += (sender, e) =>
-                                          {
-                                              e.Cancel = true;
-                                              stop.Set();
-                                          };
-                stop.WaitOne();
+                Action<PosixSignalContext> onStop = context =>
+                                                    {
+                                                        context.Cancel = true;
+                                                        stop.Set();
+                                                    };
+                // Ctrl+C or a plain kill ends the program, and its socat with it.
+                using (PosixSignalRegistration.Create(PosixSignal.SIGINT, onStop))
+                using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, onStop))
+                {
+                    stop.WaitOne();
+                }
             }
         }
 
