@@ -505,7 +505,7 @@ namespace BELDALIA.Stubs
                     Contrast = p[0];
                     return new byte[0];
                 case 0x39:
-                    return LoadFont(no, code);
+                    return LoadFont();
                 case 0x3C:
                     _auxiliaryPort.AddRange(p.Skip(2).Take(BitConverter.ToUInt16(p, 0)));
                     return new byte[0];
@@ -1033,7 +1033,7 @@ namespace BELDALIA.Stubs
             return null;
         }
 
-        private byte[] LoadFont(byte no, byte code)
+        private byte[] LoadFont()
         {
             _serialPort.Write(new[] { Ack, Enq }, 0, 2);
             var font = new List<byte> { ReadRawByte() };
