@@ -1677,10 +1677,10 @@ namespace BELDALIA
                 var receivedPacket = ReceiveModemData(true); // Игнорируем код задачи
                 if (receivedPacket.Data.Length > 1)
                 {
-                    var Header = new byte[10];
+                    var Header = new byte[Math.Max(10, receivedPacket.Data.Length)];
                     receivedPacket.Data.CopyTo(Header, 0);
                     // The packet count is the int32 at payload bytes 3..6. The reply is copied
-                    // into a 10-byte buffer first, so a reply of 2..6 bytes reads zeros.
+                    // into a buffer of at least 10 bytes first, so a reply of 2..6 bytes reads zeros.
                     rez = BitConverter.ToInt32(new[] {Header[3], Header[4], Header[5], Header[6]}, 0);
                 }
             }
@@ -3336,10 +3336,10 @@ namespace BELDALIA
             receivedPacket.Reserved = new ReservedByte(reservedCode);
             var data = new List<byte>();
 
-            // The reply length is taken as the sum of the two length bytes. The checksum is read
-            // so the frame is consumed, but it is not compared.
+            // The reply length is two little-endian bytes. The checksum is read so the frame is
+            // consumed, but it is not compared.
             var lengthByte = ReadBytesAndSkipDle(2);
-            var lengthd = lengthByte[0] + lengthByte[1];
+            var lengthd = BitConverter.ToUInt16(lengthByte, 0);
 
             if (lengthd > 0)
             {

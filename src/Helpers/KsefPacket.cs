@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
+using System.Xml.Linq;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 
@@ -204,7 +205,7 @@ namespace BELDALIA.Helpers
                 writer.WriteEndElement();
             }
             else
-                writer.WriteRaw(Serialize(Return));
+                writer.WriteRaw(Serialize(Return, "Return"));
 
             if (Increase == null)
             {
@@ -212,7 +213,7 @@ namespace BELDALIA.Helpers
                 writer.WriteEndElement();
             }
             else
-                writer.WriteRaw(Serialize(Increase));
+                writer.WriteRaw(Serialize(Increase, "Increase"));
 
             if (AddMoney == null)
             {
@@ -220,7 +221,7 @@ namespace BELDALIA.Helpers
                 writer.WriteEndElement();
             }
             else
-                writer.WriteRaw(Serialize(AddMoney));
+                writer.WriteRaw(Serialize(AddMoney, "AddMoney"));
 
             if (ExtractMoney == null)
             {
@@ -228,7 +229,7 @@ namespace BELDALIA.Helpers
                 writer.WriteEndElement();
             }
             else
-                writer.WriteRaw(Serialize(ExtractMoney));
+                writer.WriteRaw(Serialize(ExtractMoney, "ExtractMoney"));
 
             if (Information == null)
             {
@@ -236,7 +237,7 @@ namespace BELDALIA.Helpers
                 writer.WriteEndElement();
             }
             else
-                writer.WriteRaw(Serialize(Information));
+                writer.WriteRaw(Serialize(Information, "Information"));
 
             if (EndCheck == null)
             {
@@ -284,9 +285,9 @@ namespace BELDALIA.Helpers
 
         /// <summary>
         /// A new XmlSerializer is built on every call; the type comes from the runtime object, so
-        /// null input throws.
+        /// null input throws. The root element takes the type's name unless elementName is given.
         /// </summary>
-        private string Serialize(object dataToSerialize)
+        private string Serialize(object dataToSerialize, string elementName = null)
         {
             using (var stringwriter = new StringWriter())
             {
@@ -302,7 +303,11 @@ namespace BELDALIA.Helpers
                     .Replace(
                         @"xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""",
                         "");
-                return cleanXml;
+                if (elementName == null)
+                    return cleanXml;
+                var element = XElement.Parse(cleanXml, LoadOptions.PreserveWhitespace);
+                element.Name = elementName;
+                return element.ToString(SaveOptions.DisableFormatting);
             }
         }
     }

@@ -140,9 +140,8 @@ namespace BELDALIA.Helpers
             RegistrationInfo = new RegistrationInfo(buffer.Skip(377).Take(24 + 10 + 4).ToArray());
             CashierName = Encoding.Default.GetString(buffer.Skip(415).Take(16).Where(xt => xt != 0).ToArray());
             MacSection = new MacSection(buffer.Skip(431).Take(27).ToArray());
-            // Unlike BeginCheck, the MD5 bytes are decoded as text and zeros are kept, so the raw
-            // bytes may not survive.
-            MD5 = Encoding.Default.GetString(buffer.Skip(458).Take(16).ToArray());
+            // The MD5 bytes are kept as hex text, so the raw bytes survive.
+            MD5 = Convert.ToHexString(buffer, 458, 16);
         }
     }
 }

@@ -1085,7 +1085,9 @@ namespace BELDALIA.Stubs
                     var zReportNo = BitConverter.ToUInt16(p, 5);
                     var receiptNo = BitConverter.ToUInt16(p, 8);
                     packet = _packets.FirstOrDefault(x => x.Kind == p[7] && x.ZReportNo == zReportNo && (p[7] == 0 || x.ReceiptNo == receiptNo));
-                    return packet == null ? new byte[] { 1 } : ModemReply(BitConverter.GetBytes(packet.Number));
+                    // The receipt header: the packet number, then the Z report no, type and receipt
+                    // no it was found by.
+                    return packet == null ? new byte[] { 1 } : ModemReply(BitConverter.GetBytes(packet.Number).Concat(p.Skip(5).Take(5)).ToArray());
                 case 0x060B:
                     var date = new DateTime(2000, 1, 1).AddSeconds(BitConverter.ToInt32(p, 5));
                     packet = p[9] == 0 ? _packets.FirstOrDefault(x => x.Time >= date) : _packets.LastOrDefault(x => x.Time <= date);

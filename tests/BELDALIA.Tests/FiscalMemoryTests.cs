@@ -48,14 +48,16 @@ namespace BELDALIA.Tests
             Printer.WriteCashier(1, 0, "Петров");
             Printer.Sale(101, TaxRateGroup.A, false, "Сыр", 1.5m, 3.00m, false);
             Printer.Sale(102, TaxRateGroup.B, false, "Чай", 2, 12.50m, false);
+            Printer.Sale(102, TaxRateGroup.B, false, "Чай", 1, -12.50m, false);
             Printer.Discount(DiscountType.AmountForReceipt, 1, "Скидка", true);
+            Printer.Discount(DiscountType.AmountForReceipt, 0.50m, "Наценка", false);
             Printer.Comment("Спасибо");
             var change = Printer.Payment(PaymentType.Cash, 50, false, true);
             var packetNo = Printer.SearchPacketNoInFiscalMemory(0, 1, FiscalMemoryPacketType.SaleReceipt, 1);
 
             var xml = XDocument.Parse(Printer.GetXmlFromRawPacket(Printer.GetRawPacket((int)packetNo))).Root;
 
-            Assert.Equal(21.50m, change.Amount);
+            Assert.Equal(33.50m, change.Amount);
             Assert.Equal("Петров", xml.Element("BeginCheck").Element("CashierName").Value);
             Assert.Equal("0123456789", xml.Element("BeginCheck").Element("RegistrationInfo").Element("NRII").Value);
             Assert.Equal("Чек продаж", xml.Element("BeginCheck").Element("TypeCheck").Value);
@@ -67,13 +69,30 @@ namespace BELDALIA.Tests
             Assert.Equal(new[] { "1", "0" }, sales.Select(x => x.Element("UseRealQuantityOfDecimalSeparator").Value));
             Assert.Equal("A", sales[0].Element("TypeTax").Value);
             Assert.Equal("102", sales[1].Element("ProductId").Value.TrimStart('0'));
+            Assert.Equal("-1250", xml.Element("Return").Element("AmountInCoins").Value);
             Assert.Equal("100", xml.Element("DiscountOrIncrease").Element("SumOfDiscountInCoins").Value);
             Assert.Equal("Скидка", xml.Element("DiscountOrIncrease").Element("NameOfDiscount").Value);
+            Assert.Equal("Наценка", xml.Element("Increase").Element("NameOfDiscount").Value);
             Assert.Equal("Спасибо", xml.Element("Comentary").Element("Text").Value);
             Assert.Equal("5000", xml.Element("Payment").Element("AmountInCoins").Value);
-            Assert.Equal("2150", xml.Element("Payment").Element("SurrenderInCoins").Value);
+            Assert.Equal("3350", xml.Element("Payment").Element("SurrenderInCoins").Value);
             Assert.Equal("Завершение чека", xml.Element("EndCheck").Element("TypeOperation").Value);
             Assert.Empty(xml.Element("ReportZ").Elements());
+        }
+
+        [Fact]
+        public void CashPacketsTellDepositFromWithdrawal()
+        {
+            Printer.AddMoneyToCashDrawer(10);
+            Printer.GiveMoneyFromCashDrawer(4);
+
+            var deposit = XDocument.Parse(Printer.GetXmlFromRawPacket(Printer.GetRawPacket(1))).Root;
+            var withdrawal = XDocument.Parse(Printer.GetXmlFromRawPacket(Printer.GetRawPacket(2))).Root;
+
+            Assert.Equal("1000", deposit.Element("AddMoney").Element("AmountInCoins").Value);
+            Assert.Empty(deposit.Element("ExtractMoney").Elements());
+            Assert.Equal("400", withdrawal.Element("ExtractMoney").Element("AmountInCoins").Value);
+            Assert.Empty(withdrawal.Element("AddMoney").Elements());
         }
 
         [Fact]

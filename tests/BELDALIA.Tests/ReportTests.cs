@@ -1,6 +1,7 @@
 namespace BELDALIA.Tests
 {
     using System;
+    using System.Linq;
     using BELDALIA.Enums;
     using Xunit;
 
@@ -120,6 +121,9 @@ namespace BELDALIA.Tests
             Printer.SendRS(4, new byte[] { 9, 0x10, 7, 6 });
 
             Assert.Equal(new byte[] { 9, 0x10, 7, 6 }, Printer.ReceiveRS());
+            var longData = Enumerable.Range(0, 300).Select(x => (byte)x).ToArray();
+            Printer.SendRS(300, longData);
+            Assert.Equal(longData, Printer.ReceiveRS());
         }
     }
 }
