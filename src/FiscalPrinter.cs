@@ -1680,7 +1680,8 @@ namespace BELDALIA
                     var Header = new byte[Math.Max(10, receivedPacket.Data.Length)];
                     receivedPacket.Data.CopyTo(Header, 0);
                     // The packet count is the int32 at payload bytes 3..6. The reply is copied
-                    // into a buffer of at least 10 bytes first, so a reply of 2..6 bytes reads zeros.
+                    // into a buffer of at least 10 bytes first, so a reply of 2..6 bytes reads
+                    // zeros.
                     rez = BitConverter.ToInt32(new[] {Header[3], Header[4], Header[5], Header[6]}, 0);
                 }
             }
