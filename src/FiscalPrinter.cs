@@ -2273,14 +2273,11 @@ namespace BELDALIA
             bytesWithoutDle.Add(requestChecksum); // Checksum
             var bytes = PrepareBytesForSending(bytesWithoutDle);
             var bytesForSend = new List<byte>();
-            const byte dle = 0x10;
-            const byte stx = 0x02;
-            bytesForSend.Add(dle);
-            bytesForSend.Add(stx);
+            bytesForSend.Add(Constants.DLE);
+            bytesForSend.Add(Constants.STX);
             bytesForSend.AddRange(bytes);
-            bytesForSend.Add(dle);
-            const byte etx = 0x03;
-            bytesForSend.Add(etx);
+            bytesForSend.Add(Constants.DLE);
+            bytesForSend.Add(Constants.ETX);
             var safeBytesForSend = bytesForSend.ToArray();
             _serialPort.BaseStream.Write(safeBytesForSend, 0, safeBytesForSend.Length);
         }
@@ -2330,30 +2327,27 @@ namespace BELDALIA
         private Packet ReceiveData(int dataLength)
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new Packet();
-            byte dle = 0x10;
             // Filler 0x16 bytes are skipped. The first non-filler byte read here is the DLE that
             // opens the frame, and the next ReadByte takes STX.
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -2402,28 +2396,25 @@ namespace BELDALIA
         private Packet ReceiveDataWithoutErrorChecking(int dataLength)
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new Packet();
-            byte dle = 0x10;
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -2446,28 +2437,25 @@ namespace BELDALIA
         private StatusPacket ReceiveStatusData()
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new StatusPacket();
-            byte dle = 0x10;
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -2575,23 +2563,22 @@ namespace BELDALIA
             var responseByte = ReadByte();
             switch (responseByte)
             {
-                case 6:
-                case 21:
+                case Constants.ACK:
+                case Constants.NAK:
                     var receivedPacket = new Packet();
-                    const byte dle = 0x10;
                     var currentByte = ReadByte();
-                    while (currentByte == 0x16)
+                    while (currentByte == Constants.SYN)
                     {
                         currentByte = ReadByte();
                     }
 
                     // Достигли конца логотипа
-                    if (currentByte == 0x05)
+                    if (currentByte == Constants.ENQ)
                     {
                         return null;
                     }
 
-                    var stx = ReadByte();
+                    ReadByte(); // STX
                     receivedPacket.No = ReadByteAndSkipDle();
                     receivedPacket.Code = ReadByteAndSkipDle();
                     receivedPacket.Status = ReadByteAndSkipDle();
@@ -2626,28 +2613,25 @@ namespace BELDALIA
         private TaxRatesPacket ReceiveTaxRatesData()
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new TaxRatesPacket();
-            byte dle = 0x10;
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -2730,28 +2714,25 @@ namespace BELDALIA
         private AdvertisingLinePacket ReceiveAdvertisingLineData()
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new AdvertisingLinePacket();
-            byte dle = 0x10;
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -2794,28 +2775,25 @@ namespace BELDALIA
         private PaymentPacket ReceivePaymentData(bool isServiceReceipt)
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new PaymentPacket();
-            byte dle = 0x10;
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -2887,28 +2865,25 @@ namespace BELDALIA
         private ProductPacket ReceiveProductData(ulong productCode)
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new ProductPacket();
-            byte dle = 0x10;
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -3054,28 +3029,25 @@ namespace BELDALIA
         private PaymentTypeNamePacket ReceivePaymentTypeNameData()
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new PaymentTypeNamePacket();
-            byte dle = 0x10;
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -3115,28 +3087,25 @@ namespace BELDALIA
         private Packet ReceivePrintReceiptCopyData()
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new Packet();
-            byte dle = 0x10;
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -3174,28 +3143,25 @@ namespace BELDALIA
         private Packet ReceiveSerialPortData()
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new Packet();
-            byte dle = 0x10;
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -3239,28 +3205,25 @@ namespace BELDALIA
         private Packet ReceiveModemData(bool ignoreStatus17 = false)
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new Packet();
-            byte dle = 0x10;
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -3307,28 +3270,25 @@ namespace BELDALIA
         private Packet ReceiveRSData(bool ignoreStatus17 = false)
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new Packet();
-            byte dle = 0x10;
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -3358,28 +3318,25 @@ namespace BELDALIA
         private Packet ReceivePacketNoData()
         {
             var responseIsConfirmedByte = ReadByte();
-            const byte nak = 0x15;
-            if (responseIsConfirmedByte == nak)
+            if (responseIsConfirmedByte == Constants.NAK)
             {
                 throw new Exception("NAK");
             }
 
-            const byte ack = 0x06;
-            if (responseIsConfirmedByte != ack)
+            if (responseIsConfirmedByte != Constants.ACK)
             {
                 throw new Exception("Неизвестный ответ от фискального регистратора = " +
                                     responseIsConfirmedByte);
             }
 
             var receivedPacket = new Packet();
-            byte dle = 0x10;
             var currentByte = ReadByte();
-            while (currentByte == 0x16)
+            while (currentByte == Constants.SYN)
             {
                 currentByte = ReadByte();
             }
 
-            var stx = ReadByte();
+            ReadByte(); // STX
             receivedPacket.No = ReadByteAndSkipDle();
             receivedPacket.Code = ReadByteAndSkipDle();
             receivedPacket.Status = ReadByteAndSkipDle();
@@ -3490,8 +3447,7 @@ namespace BELDALIA
         private byte ReadByteAndSkipDle()
         {
             var b = ReadByte();
-            const byte dle = 0x10;
-            if (b == dle)
+            if (b == Constants.DLE)
             {
                 b = ReadByte();
             }
@@ -3510,8 +3466,7 @@ namespace BELDALIA
             for (var i = 0; i < length; i++)
             {
                 var bByte = ReadByte();
-                const byte dle = 0x10;
-                if (bByte == dle)
+                if (bByte == Constants.DLE)
                 {
                     bByte = ReadByte();
                 }
@@ -3531,11 +3486,10 @@ namespace BELDALIA
         private List<byte> PrepareBytesForSending(List<byte> bytes)
         {
             var result = new List<byte>();
-            const byte dle = 0x10;
             foreach (var parameter in bytes)
             {
                 result.Add(parameter);
-                if (parameter == dle)
+                if (parameter == Constants.DLE)
                 {
                     result.Add(parameter);
                 }
