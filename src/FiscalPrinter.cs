@@ -582,12 +582,12 @@ namespace BELDALIA
         {
             if (lineNo < 1)
             {
-                throw new ArgumentException($"Минимально допустимое значение для номера строки: {(byte)1}");
+                throw new ArgumentException("Минимально допустимое значение для номера строки: 1");
             }
 
             if (lineNo > 8)
             {
-                throw new ArgumentException($"Максимально допустимое значение для номера строки: {(byte)8}");
+                throw new ArgumentException("Максимально допустимое значение для номера строки: 8");
             }
 
             // Double-size text has the tighter limit of 20 characters, checked before the general
@@ -596,16 +596,16 @@ namespace BELDALIA
             {
                 if (text.Length > 20)
                 {
-                    throw new ArgumentException($"Длина строки не должна превышать {(byte)20} символов");
+                    throw new ArgumentException("Длина строки не должна превышать 20 символов");
                 }
             }
 
             if (text.Length > 36)
             {
-                throw new ArgumentException($"Длина строки не должна превышать {(byte)36} символов");
+                throw new ArgumentException("Длина строки не должна превышать 36 символов");
             }
 
-            var lineNoByte = ConvertAdvertisingLineNo((int)lineNo);
+            var lineNoByte = ConvertAdvertisingLineNo(lineNo);
             // Code byte: the low bits hold the text length (at most 36, so bits 6 and 7 are free),
             // bit 6 is double width and bit 7 is double height.
             var ba = new BitArray(new[] { (byte)text.Length });
@@ -634,15 +634,15 @@ namespace BELDALIA
         {
             if (lineNo < 1)
             {
-                throw new ArgumentException($"Минимально допустимое значение для номера строки: {(byte)1}");
+                throw new ArgumentException("Минимально допустимое значение для номера строки: 1");
             }
 
             if (lineNo > 8)
             {
-                throw new ArgumentException($"Максимально допустимое значение для номера строки: {(byte)8}");
+                throw new ArgumentException("Максимально допустимое значение для номера строки: 8");
             }
 
-            var lineNoByte = ConvertAdvertisingLineNo((int)lineNo);
+            var lineNoByte = ConvertAdvertisingLineNo(lineNo);
             // 0xFF in place of the length byte makes the same command read the line instead of
             // writing it.
             var packetToSend = new Packet { No = OperationNo, Code = 0x17, Parameters = new[] { lineNoByte, (byte)0xFF } };
@@ -655,17 +655,17 @@ namespace BELDALIA
         {
             if (lineNo < 1)
             {
-                throw new ArgumentException($"Минимально допустимое значение для номера строки: {(byte)1}");
+                throw new ArgumentException("Минимально допустимое значение для номера строки: 1");
             }
 
             if (lineNo > 2)
             {
-                throw new ArgumentException($"Максимально допустимое значение для номера строки: {(byte)2}");
+                throw new ArgumentException("Максимально допустимое значение для номера строки: 2");
             }
 
             if (text.Length > 20)
             {
-                throw new ArgumentException($"Длина строки не должна превышать {(byte)20} символов");
+                throw new ArgumentException("Длина строки не должна превышать 20 символов");
             }
 
             var lineNoByte = lineNo == 1 ? (byte)0x00 : (byte)0x01;
@@ -911,7 +911,7 @@ namespace BELDALIA
             // product memory.
             if (!productNameFromMemory && productName.Length > 75)
             {
-                throw new ArgumentException($"Длина наименования не должна превышать {75} символов");
+                throw new ArgumentException("Длина наименования не должна превышать 75 символов");
             }
 
             if (productQuantity <= 0)
@@ -1028,7 +1028,7 @@ namespace BELDALIA
         {
             if (comment.Length > 27)
             {
-                throw new ArgumentException($"Длина комментария не должна превышать {27} символов");
+                throw new ArgumentException("Длина комментария не должна превышать 27 символов");
             }
 
             var parameters = new List<byte>();
@@ -1083,7 +1083,7 @@ namespace BELDALIA
         {
             if (comment.Length > 25)
             {
-                throw new ArgumentException($"Длина комментария не должна превышать {25} символов.");
+                throw new ArgumentException("Длина комментария не должна превышать 25 символов.");
             }
 
             switch (discountType)
@@ -1092,7 +1092,7 @@ namespace BELDALIA
                 case DiscountType.AmountForReceipt:
                     if (amount < 0)
                     {
-                        throw new ArgumentException($"Минимально допустимое значение для суммы: {0}");
+                        throw new ArgumentException("Минимально допустимое значение для суммы: 0");
                     }
 
                     // The amount limit is 9999999.99, which is 999999999 cents.
@@ -1107,12 +1107,12 @@ namespace BELDALIA
                 case DiscountType.PercentForReceipt:
                     if (amount < 0)
                     {
-                        throw new ArgumentException($"Минимально допустимое значение для процента: {0}");
+                        throw new ArgumentException("Минимально допустимое значение для процента: 0");
                     }
 
                     if (amount > 100)
                     {
-                        throw new ArgumentException($"Максимально допустимое значение для процента: {100}");
+                        throw new ArgumentException("Максимально допустимое значение для процента: 100");
                     }
 
                     break;
@@ -1205,12 +1205,12 @@ namespace BELDALIA
 
             if (product.Name.Length > 75)
             {
-                throw new ArgumentException($"Длина наименования товара не должна превышать {75} символов");
+                throw new ArgumentException("Длина наименования товара не должна превышать 75 символов");
             }
 
             if (product.Price < 0)
             {
-                throw new ArgumentException($"Минимально допустимое значение для цены товара: {0}");
+                throw new ArgumentException("Минимально допустимое значение для цены товара: 0");
             }
 
             if (product.Price > int.MaxValue / 100M)
@@ -1342,12 +1342,12 @@ namespace BELDALIA
         {
             if (paymentTypeNo < 1)
             {
-                throw new ArgumentException($"Минимально допустимое значение для номера типа оплаты: {(byte)1}");
+                throw new ArgumentException("Минимально допустимое значение для номера типа оплаты: 1");
             }
 
             if (paymentTypeNo > 10)
             {
-                throw new ArgumentException($"Максимально допустимое значение для номера типа оплаты: {(byte)10}");
+                throw new ArgumentException("Максимально допустимое значение для номера типа оплаты: 10");
             }
 
             var passwordBytes = BitConverter.GetBytes((short)0); // Установлен пароль на операции = 0 (нет пароля)
@@ -1369,12 +1369,12 @@ namespace BELDALIA
             // Only types 5..10 can be renamed. Lower numbers are rejected before anything is sent.
             if (paymentTypeNo < 5)
             {
-                throw new ArgumentException($"Минимально допустимое значение для номера типа оплаты: {(byte)5}");
+                throw new ArgumentException("Минимально допустимое значение для номера типа оплаты: 5");
             }
 
             if (paymentTypeNo > 10)
             {
-                throw new ArgumentException($"Максимально допустимое значение для номера типа оплаты: {(byte)10}");
+                throw new ArgumentException("Максимально допустимое значение для номера типа оплаты: 10");
             }
 
             if (string.IsNullOrEmpty(paymentTypeName))
@@ -1384,7 +1384,7 @@ namespace BELDALIA
 
             if (paymentTypeName.Length > 15)
             {
-                throw new ArgumentException($"Длина названия вида оплаты не должна превышать {(byte)15} символов");
+                throw new ArgumentException("Длина названия вида оплаты не должна превышать 15 символов");
             }
 
             var passwordBytes = BitConverter.GetBytes((short)0); // Установлен пароль на операции = 0 (нет пароля)
@@ -1514,12 +1514,12 @@ namespace BELDALIA
         {
             if (cashierNo < 1)
             {
-                throw new ArgumentException($"Минимально допустимое значение для номера кассира: {(byte)1}");
+                throw new ArgumentException("Минимально допустимое значение для номера кассира: 1");
             }
 
             if (cashierNo > 8)
             {
-                throw new ArgumentException($"Максимально допустимое значение для номера кассира: {(byte)8}");
+                throw new ArgumentException("Максимально допустимое значение для номера кассира: 8");
             }
 
             // Cashier numbers are 1-based for callers and 0-based on the wire. Slots 8 and 9 are
@@ -1544,12 +1544,12 @@ namespace BELDALIA
         {
             if (no < 1)
             {
-                throw new ArgumentException($"Минимально допустимое значение для номера кассира: {(byte)1}");
+                throw new ArgumentException("Минимально допустимое значение для номера кассира: 1");
             }
 
             if (no > 8)
             {
-                throw new ArgumentException($"Максимально допустимое значение для номера кассира: {(byte)8}");
+                throw new ArgumentException("Максимально допустимое значение для номера кассира: 8");
             }
 
             if (string.IsNullOrEmpty(name))
@@ -1559,7 +1559,7 @@ namespace BELDALIA
 
             if (name.Length > 15)
             {
-                throw new ArgumentException($"Длина имени кассира не должна превышать {(byte)15} символов.");
+                throw new ArgumentException("Длина имени кассира не должна превышать 15 символов.");
             }
 
             var passwordBytes = BitConverter.GetBytes(password);
@@ -1580,12 +1580,12 @@ namespace BELDALIA
         {
             if (no < 1)
             {
-                throw new ArgumentException($"Минимально допустимое значение для номера кассира: {(byte)1}");
+                throw new ArgumentException("Минимально допустимое значение для номера кассира: 1");
             }
 
             if (no > 8)
             {
-                throw new ArgumentException($"Максимально допустимое значение для номера кассира: {(byte)8}");
+                throw new ArgumentException("Максимально допустимое значение для номера кассира: 8");
             }
 
             var passwordBytes = BitConverter.GetBytes(password);
@@ -1790,7 +1790,7 @@ namespace BELDALIA
             // The length goes out as a ushort, so the data can be at most 65535 bytes.
             if (data.Length > 65535)
             {
-                throw new ArgumentException($"Минимально допустимая длина данных: {65535}");
+                throw new ArgumentException("Минимально допустимая длина данных: 65535");
             }
 
             var length = BitConverter.GetBytes((ushort)data.Length);
@@ -2383,7 +2383,7 @@ namespace BELDALIA
             if (receivedPacket.Status != 0 || receivedPacket.Result != 0)
             {
                 var error = GetErrorMessageFromStatusAndResult(receivedPacket.Status, receivedPacket.Result);
-                throw new Exception((error));
+                throw new Exception(error);
             }
 
             return receivedPacket;
@@ -2599,7 +2599,7 @@ namespace BELDALIA
                     if (receivedPacket.Status != 0 || receivedPacket.Result != 0)
                     {
                         var error = GetErrorMessageFromStatusAndResult(receivedPacket.Status, receivedPacket.Result);
-                        throw new Exception((error));
+                        throw new Exception(error);
                     }
 
                     return receivedPacket;
@@ -2705,7 +2705,7 @@ namespace BELDALIA
             if (receivedPacket.Status != 0 || receivedPacket.Result != 0)
             {
                 var error = GetErrorMessageFromStatusAndResult(receivedPacket.Status, receivedPacket.Result);
-                throw new Exception((error));
+                throw new Exception(error);
             }
 
             return receivedPacket;
@@ -2766,7 +2766,7 @@ namespace BELDALIA
             if (receivedPacket.Status != 0 || receivedPacket.Result != 0)
             {
                 var error = GetErrorMessageFromStatusAndResult(receivedPacket.Status, receivedPacket.Result);
-                throw new Exception((error));
+                throw new Exception(error);
             }
 
             return receivedPacket;
@@ -2856,7 +2856,7 @@ namespace BELDALIA
             if (receivedPacket.Status != 0 || receivedPacket.Result != 0)
             {
                 var error = GetErrorMessageFromStatusAndResult(receivedPacket.Status, receivedPacket.Result);
-                throw new Exception((error));
+                throw new Exception(error);
             }
 
             return receivedPacket;
@@ -2904,7 +2904,7 @@ namespace BELDALIA
                 {
                     ReadByte();
                     ReadByte();
-                    throw new ArgumentException($"{"Товар не найден. Код товара: "}{productCode}");
+                    throw new ArgumentException($"Товар не найден. Код товара: {productCode}");
                 }
 
                 receivedPacket.Product.Code = productCode;
@@ -3020,7 +3020,7 @@ namespace BELDALIA
             if (receivedPacket.Status != 0 || receivedPacket.Result != 0)
             {
                 var error = GetErrorMessageFromStatusAndResult(receivedPacket.Status, receivedPacket.Result);
-                throw new Exception((error));
+                throw new Exception(error);
             }
 
             return receivedPacket;
@@ -3078,7 +3078,7 @@ namespace BELDALIA
             if (receivedPacket.Status != 0 || receivedPacket.Result != 0)
             {
                 var error = GetErrorMessageFromStatusAndResult(receivedPacket.Status, receivedPacket.Result);
-                throw new Exception((error));
+                throw new Exception(error);
             }
 
             return receivedPacket;
@@ -3134,7 +3134,7 @@ namespace BELDALIA
             if (receivedPacket.Status != 0 || receivedPacket.Result != 0)
             {
                 var error = GetErrorMessageFromStatusAndResult(receivedPacket.Status, receivedPacket.Result);
-                throw new Exception((error));
+                throw new Exception(error);
             }
 
             return receivedPacket;
@@ -3191,7 +3191,7 @@ namespace BELDALIA
             if (receivedPacket.Status != 0 || receivedPacket.Result != 0)
             {
                 var error = GetErrorMessageFromStatusAndResult(receivedPacket.Status, receivedPacket.Result);
-                throw new Exception((error));
+                throw new Exception(error);
             }
 
             return receivedPacket;
@@ -3368,7 +3368,7 @@ namespace BELDALIA
             if (receivedPacket.Status != 0 || receivedPacket.Result != 0)
             {
                 var error = GetErrorMessageFromStatusAndResult(receivedPacket.Status, receivedPacket.Result);
-                throw new Exception((error));
+                throw new Exception(error);
             }
 
             return receivedPacket;

@@ -45,10 +45,10 @@ namespace BELDALIA.Helpers
             this.NumberOfOperation = BitConverter.ToInt16(buff, 2);
             // Bytes 4..11 hold the product id in reverse order. Every 'F' hex digit is dropped, so
             // reversed bytes FF FF 00 00 00 12 34 56 give "000000123456".
-            this.ProductId = BitConverter.ToString(Enumerable.ToArray(Enumerable.Reverse(Enumerable.ToArray(Enumerable.Take(Enumerable.Skip(buff, 4), 8))))).Replace("-", string.Empty).Replace("F", string.Empty);
+            this.ProductId = BitConverter.ToString(buff.Skip(4).Take(8).Reverse().ToArray()).Replace("-", string.Empty).Replace("F", string.Empty);
             // The name is 96 bytes from offset 12 in the system default code page. Every zero byte
             // is removed, not only trailing padding.
-            this.ProductName = Encoding.Default.GetString(Enumerable.ToArray(Enumerable.Where(Enumerable.Take(Enumerable.Skip(buff, 12), 96), (byte xt) => xt != 0)));
+            this.ProductName = Encoding.Default.GetString(buff.Skip(12).Take(96).Where(xt => xt != 0).ToArray());
             this.AmountInCoins = BitConverter.ToInt32(buff, 108);
             this.Qunatity = BitConverter.ToInt32(buff, 112);
             this.PriceInCoins = BitConverter.ToInt32(buff, 116);

@@ -14,7 +14,7 @@ namespace BELDALIA.Helpers
         public string TaxString(byte data)
         {
             string _tax = String.Empty;
-            switch ((byte)data)
+            switch (data)
             {
                 case 0:
                     _tax = "F";
