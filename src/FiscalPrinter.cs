@@ -260,7 +260,7 @@ namespace BELDALIA
             var result = BitConverter.ToInt16(receivedPacket.Data, 0);
             if (result != 0)
             {
-                throw new Exception($"{result} {GetErroMessageFromPersonalization(result)}");
+                throw new Exception($"{result} {GetErrorMessageFromPersonalization(result)}");
             }
         }
 
@@ -1655,7 +1655,7 @@ namespace BELDALIA
 
         public int GetCollPacksZ(int Zreport)
         {
-            var rez = -1;
+            var result = -1;
             var parameters = new List<byte>();
             parameters.AddRange(new byte[2]); // Забыли про первые два байта логин
 
@@ -1677,19 +1677,19 @@ namespace BELDALIA
                 var receivedPacket = ReceiveModemData(true); // Игнорируем код задачи
                 if (receivedPacket.Data.Length > 1)
                 {
-                    var Header = new byte[Math.Max(10, receivedPacket.Data.Length)];
-                    receivedPacket.Data.CopyTo(Header, 0);
+                    var header = new byte[Math.Max(10, receivedPacket.Data.Length)];
+                    receivedPacket.Data.CopyTo(header, 0);
                     // The packet count is the int32 at payload bytes 3..6. The reply is copied
                     // into a buffer of at least 10 bytes first, so a reply of 2..6 bytes reads
                     // zeros.
-                    rez = BitConverter.ToInt32(new[] {Header[3], Header[4], Header[5], Header[6]}, 0);
+                    result = BitConverter.ToInt32(new[] {header[3], header[4], header[5], header[6]}, 0);
                 }
             }
             catch (Exception)
             {
             }
 
-            return rez;
+            return result;
         }
 
         /// <summary>
@@ -1877,10 +1877,10 @@ namespace BELDALIA
             var password = BitConverter.GetBytes(programmingPassword);
             // EXC_GET (task 1) with sub-code 0x01 asks the modem to poll the acquirer on schedule.
             // The unconditional variant sends 0x02.
-            var problemCode = BitConverter.GetBytes((ushort) 1); // устанавливаем код задачи EXC_GET (1) ДПС
+            var taskCodeBytes = BitConverter.GetBytes((ushort) 1); // устанавливаем код задачи EXC_GET (1) ДПС
             var parameters = new List<byte>();
             parameters.AddRange(password);
-            parameters.AddRange(problemCode);
+            parameters.AddRange(taskCodeBytes);
             parameters.Add(0x01); // Опрос эквайера согласно графику
             var packetToSend = new Packet {No = OperationNo, Code = 0x35, Parameters = parameters.ToArray()};
             SendData(packetToSend);
@@ -1890,10 +1890,10 @@ namespace BELDALIA
         public void InitializeUnconditionalAcquirerCommunication(ushort programmingPassword)
         {
             var password = BitConverter.GetBytes(programmingPassword);
-            var problemCode = BitConverter.GetBytes((ushort) 1); // устанавливаем код задачи EXC_GET (1) ДПС
+            var taskCodeBytes = BitConverter.GetBytes((ushort) 1); // устанавливаем код задачи EXC_GET (1) ДПС
             var parameters = new List<byte>();
             parameters.AddRange(password);
-            parameters.AddRange(problemCode);
+            parameters.AddRange(taskCodeBytes);
             parameters.Add(0x02); // Срочный опрос эквайера
             var packetToSend = new Packet {No = OperationNo, Code = 0x35, Parameters = parameters.ToArray()};
             SendData(packetToSend);
@@ -1904,10 +1904,10 @@ namespace BELDALIA
         public string ReadModemStatusText(ushort programmingPassword)
         {
             var password = BitConverter.GetBytes(programmingPassword);
-            var problemCode = BitConverter.GetBytes((ushort) 1); // устанавливаем код задачи EXC_GET (1) ДПС
+            var taskCodeBytes = BitConverter.GetBytes((ushort) 1); // устанавливаем код задачи EXC_GET (1) ДПС
             var parameters = new List<byte>();
             parameters.AddRange(password);
-            parameters.AddRange(problemCode);
+            parameters.AddRange(taskCodeBytes);
             parameters.Add(0x05); // Состояние модема
             var packetToSend = new Packet {No = OperationNo, Code = 0x35, Parameters = parameters.ToArray()};
             SendData(packetToSend);
@@ -1928,10 +1928,10 @@ namespace BELDALIA
         public string ReadCurrentModemTask(ushort programmingPassword)
         {
             var password = BitConverter.GetBytes(programmingPassword);
-            var problemCode = BitConverter.GetBytes((ushort) 1); // устанавливаем код задачи EXC_GET (1) ДПС
+            var taskCodeBytes = BitConverter.GetBytes((ushort) 1); // устанавливаем код задачи EXC_GET (1) ДПС
             var parameters = new List<byte>();
             parameters.AddRange(password);
-            parameters.AddRange(problemCode);
+            parameters.AddRange(taskCodeBytes);
             parameters.Add(0x0A); // Текущее задание модема
             var packetToSend = new Packet {No = OperationNo, Code = 0x35, Parameters = parameters.ToArray()};
             SendData(packetToSend);
@@ -1954,11 +1954,11 @@ namespace BELDALIA
             var password = BitConverter.GetBytes(programmingPassword);
             // EXC_CHK (task 5) takes the FP packet number as 4 little-endian bytes after the
             // sub-code.
-            var problemCode = BitConverter.GetBytes((ushort) 5); // устанавливаем код задачи EXC_CHK (5) ДПС
+            var taskCodeBytes = BitConverter.GetBytes((ushort) 5); // устанавливаем код задачи EXC_CHK (5) ДПС
             var packetNoBytes = BitConverter.GetBytes(packetNo);
             var parameters = new List<byte>();
             parameters.AddRange(password);
-            parameters.AddRange(problemCode);
+            parameters.AddRange(taskCodeBytes);
             parameters.Add(0x08); // Проверка ФП пакета с заданным номером
             parameters.AddRange(packetNoBytes);
             var packetToSend = new Packet {No = OperationNo, Code = 0x35, Parameters = parameters.ToArray()};
@@ -1969,13 +1969,13 @@ namespace BELDALIA
         public int GetPacketNumberByDate(ushort programmingPassword, DateTime date, bool lookForward)
         {
             var password = BitConverter.GetBytes(programmingPassword);
-            var problemCode = BitConverter.GetBytes((ushort) 6); // устанавливаем код задачи EXC_GAP (6) ДПС
+            var taskCodeBytes = BitConverter.GetBytes((ushort) 6); // устанавливаем код задачи EXC_GAP (6) ДПС
             // The date is sent as whole seconds since 2000-01-01 00:00. Example: 2000-01-02 00:00
             // becomes 86400. Dates before 2000 give a negative value.
             var searchedDate = BitConverter.GetBytes((int) (date - new DateTime(2000, 1, 1)).TotalSeconds);
             var parameters = new List<byte>();
             parameters.AddRange(password);
-            parameters.AddRange(problemCode);
+            parameters.AddRange(taskCodeBytes);
             parameters.Add(0x0B); // Чтение номера пакета по указанной дате/времени
             parameters.AddRange(searchedDate);
             // 0x00 searches forward from the date and 0x01 searches backward.
@@ -1999,7 +1999,7 @@ namespace BELDALIA
                                                         FiscalMemoryPacketType packetType, ushort receiptNo)
         {
             var password = BitConverter.GetBytes(programmingPassword);
-            var problemCode = BitConverter.GetBytes((ushort) 6); // устанавливаем код задачи EXC_GAP (6) ДПС
+            var taskCodeBytes = BitConverter.GetBytes((ushort) 6); // устанавливаем код задачи EXC_GAP (6) ДПС
             var zReport = BitConverter.GetBytes(zReportNo);
             var receipt = BitConverter.GetBytes(receiptNo);
             byte searchType;
@@ -2027,7 +2027,7 @@ namespace BELDALIA
 
             var parameters = new List<byte>();
             parameters.AddRange(password);
-            parameters.AddRange(problemCode);
+            parameters.AddRange(taskCodeBytes);
             parameters.Add(0x09); // Поиск заданного пакета в фискальной памяти
             parameters.AddRange(zReport);
             parameters.Add(searchType);
@@ -2468,22 +2468,22 @@ namespace BELDALIA
             // bit means closed, not showing the amount, or no cutting.
             var bitRangesBytes = ReadBytesAndSkipDle(2);
             data.AddRange(bitRangesBytes);
-            var bitRages = new BitArray(bitRangesBytes);
-            receivedPacket.PrinterStatus.AreFeesEnabled = bitRages[0];
-            receivedPacket.PrinterStatus.IsPaymentModeEnabled = bitRages[1];
-            receivedPacket.PrinterStatus.IsCashDrawerOpen = !bitRages[2];
-            receivedPacket.PrinterStatus.ReceiptType = bitRages[3] ? "Возврат" : "Продажа";
-            receivedPacket.PrinterStatus.VatRateType = bitRages[4] ? "Добавляемый" : "Вложенный";
-            receivedPacket.PrinterStatus.IsShiftOpen = bitRages[5];
-            receivedPacket.PrinterStatus.IsReceiptOpen = bitRages[6];
-            receivedPacket.PrinterStatus.IsCustomerDisplayShowingReceiptAmount = !bitRages[7];
-            receivedPacket.PrinterStatus.IsFontBUsed = bitRages[8];
-            receivedPacket.PrinterStatus.IsPrintLogoEnabled = bitRages[9];
-            receivedPacket.PrinterStatus.IsPaperCutEnabled = !bitRages[10];
-            receivedPacket.PrinterStatus.IsServiceReceiptModeEnabled = bitRages[11];
-            receivedPacket.PrinterStatus.IsFiscalized = bitRages[12];
-            receivedPacket.PrinterStatus.DidLastCommandFail = bitRages[13];
-            receivedPacket.PrinterStatus.IsOnlineModeEnabled = bitRages[14];
+            var bitRanges = new BitArray(bitRangesBytes);
+            receivedPacket.PrinterStatus.AreFeesEnabled = bitRanges[0];
+            receivedPacket.PrinterStatus.IsPaymentModeEnabled = bitRanges[1];
+            receivedPacket.PrinterStatus.IsCashDrawerOpen = !bitRanges[2];
+            receivedPacket.PrinterStatus.ReceiptType = bitRanges[3] ? "Возврат" : "Продажа";
+            receivedPacket.PrinterStatus.VatRateType = bitRanges[4] ? "Добавляемый" : "Вложенный";
+            receivedPacket.PrinterStatus.IsShiftOpen = bitRanges[5];
+            receivedPacket.PrinterStatus.IsReceiptOpen = bitRanges[6];
+            receivedPacket.PrinterStatus.IsCustomerDisplayShowingReceiptAmount = !bitRanges[7];
+            receivedPacket.PrinterStatus.IsFontBUsed = bitRanges[8];
+            receivedPacket.PrinterStatus.IsPrintLogoEnabled = bitRanges[9];
+            receivedPacket.PrinterStatus.IsPaperCutEnabled = !bitRanges[10];
+            receivedPacket.PrinterStatus.IsServiceReceiptModeEnabled = bitRanges[11];
+            receivedPacket.PrinterStatus.IsFiscalized = bitRanges[12];
+            receivedPacket.PrinterStatus.DidLastCommandFail = bitRanges[13];
+            receivedPacket.PrinterStatus.IsOnlineModeEnabled = bitRanges[14];
             // The fields have fixed lengths: serial 19, date 3, time 2, registration 10. They are
             // read and added to the checksum even when the printer is not fiscalized, so the
             // stream stays aligned.
@@ -2687,8 +2687,8 @@ namespace BELDALIA
                 // read, or the checksum byte is taken from the wrong place.
                 if (taxRatesCodeBa[5])
                 {
-                    var rezervedBytes = ReadBytesAndSkipDle(groupsCount * 2 + 2);
-                    data.AddRange(rezervedBytes);
+                    var reservedBytes = ReadBytesAndSkipDle(groupsCount * 2 + 2);
+                    data.AddRange(reservedBytes);
                 }
             }
 
@@ -2899,8 +2899,8 @@ namespace BELDALIA
                 // the checksum itself. Matching it against the header-only checksum detects this
                 // case. The two trailing reads then consume DLE ETX before throwing.
                 var firstByte = ReadByteAndSkipDle();
-                var checksum = CalculateResponseChecksum(receivedPacket);
-                if (firstByte == checksum)
+                var headerChecksum = CalculateResponseChecksum(receivedPacket);
+                if (firstByte == headerChecksum)
                 {
                     ReadByte();
                     ReadByte();
@@ -2914,9 +2914,9 @@ namespace BELDALIA
                 var firstByteBa = new BitArray(new[] { firstByte });
                 receivedPacket.Product.IsReturn = firstByteBa[7];
                 firstByteBa[7] = false;
-                var decimalPlasesCountSourceBytes = new byte[1];
-                firstByteBa.CopyTo(decimalPlasesCountSourceBytes, 0);
-                var productNameBytes = ReadBytesAndSkipDle(decimalPlasesCountSourceBytes[0]);
+                var productNameLengthBytes = new byte[1];
+                firstByteBa.CopyTo(productNameLengthBytes, 0);
+                var productNameBytes = ReadBytesAndSkipDle(productNameLengthBytes[0]);
                 data.AddRange(productNameBytes);
                 var saleQuantityBytes = ReadBytesAndSkipDle(3);
                 data.AddRange(saleQuantityBytes);
@@ -3008,9 +3008,9 @@ namespace BELDALIA
             }
 
             receivedPacket.Data = data.ToArray();
-            var reportPacketChecksum = ReadByteAndSkipDle();
-            var receivedChecksum = CalculateResponseChecksum(receivedPacket);
-            if (reportPacketChecksum != receivedChecksum)
+            var checksum = ReadByteAndSkipDle();
+            var calculatedChecksum = CalculateResponseChecksum(receivedPacket);
+            if (checksum != calculatedChecksum)
             {
                 throw new Exception("Пакет поврежден");
             }
@@ -3174,8 +3174,8 @@ namespace BELDALIA
             {
                 var lengthByte = ReadByteAndSkipDle();
                 data.Add(lengthByte);
-                var BytesBuff = ReadBytesAndSkipDle(lengthByte);
-                data.AddRange(BytesBuff);
+                var dataBytes = ReadBytesAndSkipDle(lengthByte);
+                data.AddRange(dataBytes);
             }
 
             receivedPacket.Data = data.ToArray();
@@ -3202,7 +3202,7 @@ namespace BELDALIA
         /// little-endian length and that many bytes. Data therefore looks like [0, lenLo, lenHi,
         /// payload...], which is why callers skip 3 bytes.
         /// </summary>
-        private Packet ReceiveModemData(bool ignoreStatus17 = false)
+        private Packet ReceiveModemData(bool ignoreErrorCode = false)
         {
             var responseIsConfirmedByte = ReadByte();
             if (responseIsConfirmedByte == Constants.NAK)
@@ -3254,11 +3254,10 @@ namespace BELDALIA
             ReadByte(); // SKIP
             ReadByte();
             // A nonzero modem code throws PrinterException with the code attached, after the frame
-            // has been consumed. ignoreStatus17 suppresses the throw for any nonzero code, not
-            // only 17.
+            // has been consumed, unless ignoreErrorCode is set.
             if (lengthByte != 0)
             {
-                if (!ignoreStatus17)
+                if (!ignoreErrorCode)
                 {
                     throw new PrinterException(GetErrorMessageFromModem(lengthByte)) { ErrorCode = lengthByte };
                 }
@@ -3267,7 +3266,7 @@ namespace BELDALIA
             return receivedPacket;
         }
 
-        private Packet ReceiveRSData(bool ignoreStatus17 = false)
+        private Packet ReceiveRSData()
         {
             var responseIsConfirmedByte = ReadByte();
             if (responseIsConfirmedByte == Constants.NAK)
@@ -3299,12 +3298,12 @@ namespace BELDALIA
 
             // The reply length is two little-endian bytes. The checksum is read so the frame is
             // consumed, but it is not compared.
-            var lengthByte = ReadBytesAndSkipDle(2);
-            var lengthd = BitConverter.ToUInt16(lengthByte, 0);
+            var lengthBytes = ReadBytesAndSkipDle(2);
+            var length = BitConverter.ToUInt16(lengthBytes, 0);
 
-            if (lengthd > 0)
+            if (length > 0)
             {
-                var responseBytes = ReadBytesAndSkipDle(lengthd);
+                var responseBytes = ReadBytesAndSkipDle(length);
                 data.AddRange(responseBytes);
             }
 
@@ -3695,7 +3694,7 @@ namespace BELDALIA
             return sb.ToString();
         }
 
-        private string GetErroMessageFromPersonalization(int errorCode)
+        private string GetErrorMessageFromPersonalization(int errorCode)
         {
             // Коды ошибок Сервера
             if ((errorCode >= 1) && (errorCode <= 999))
@@ -3916,8 +3915,8 @@ namespace BELDALIA
             SendData(packetToSend);
             // The font data is streamed only after the device signals readiness with 0x05, which
             // ReceiveLogoData returns as null. The final reply is read in either case.
-            var Aknoledge = ReceiveLogoData();
-            if (Aknoledge == null)
+            var acknowledgement = ReceiveLogoData();
+            if (acknowledgement == null)
             {
                 WriteFont(data);
             }
@@ -3940,12 +3939,11 @@ namespace BELDALIA
 
         public int GetLastZReport()
         {
-            var zReported = 0;
-            var DR = ReadDayReport();
-            zReported = DR.ZReportNo;
+            var dayReport = ReadDayReport();
+            var zReportNo = dayReport.ZReportNo;
             // The current Z number minus 1 is returned, which gives 0 before the first Z report.
-            zReported--;
-            return zReported;
+            zReportNo--;
+            return zReportNo;
         }
     }
 }

@@ -40,12 +40,12 @@ namespace BELDALIA.Helpers
             TypeOperation = typeOperations.TypeOfOperation(buff[0]);
             NumberOfOperation = BitConverter.ToInt16(buff, 1);
             NumberFiscalCheck = BitConverter.ToInt32(buff, 3);
-            var SegmentSize = 17;
+            var segmentSize = 17;
             // Seven 17-byte tax blocks take bytes 7 to 125; a shorter buffer gives short slices
             // and Exta then throws.
             ContainerExta = new Exta[7];
             for (int i = 0; i < 7; i++)
-                ContainerExta[i] = new Exta(buff.Skip(i * SegmentSize + 7).Take(SegmentSize).ToArray());
+                ContainerExta[i] = new Exta(buff.Skip(i * segmentSize + 7).Take(segmentSize).ToArray());
         }
     }
 }

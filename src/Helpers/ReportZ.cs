@@ -121,9 +121,9 @@ namespace BELDALIA.Helpers
 
             // Eight 31-byte blocks cover bytes 24 to 271, so the payment arrays begin at 272.
             ReportTaxes = new ReportZTaxes[8];
-            var calculateSize = 31;
+            var blockSize = 31;
             for (var i = 0; i < 8; i++)
-                ReportTaxes[i] = new ReportZTaxes(buffer.Skip(24 + (i*calculateSize)).Take(calculateSize).ToArray());
+                ReportTaxes[i] = new ReportZTaxes(buffer.Skip(24 + (i*blockSize)).Take(blockSize).ToArray());
             
             SaleOnFormsPaymentInCoins = new int[10];
             for (var i = 0; i < 10; i++)
