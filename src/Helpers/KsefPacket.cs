@@ -22,7 +22,7 @@ namespace BELDALIA.Helpers
         private Comentary _information;
         private EndCheck _endCheck;
         private ReportZ _reportZ;
-        private CancelCheck _CancelCheck;
+        private CancelCheck _cancelCheck;
         /// <summary>
         /// Collections start empty, so WriteXml can enumerate them without null checks.
         /// </summary>
@@ -151,8 +151,8 @@ namespace BELDALIA.Helpers
         /// </summary>
         public CancelCheck CancelCheck
         {
-            get { return _CancelCheck; }
-            set { _CancelCheck = value; }
+            get { return _cancelCheck; }
+            set { _cancelCheck = value; }
         }
 
         /// <summary>
